@@ -55,8 +55,8 @@ namespace LethalCompanyTemplate
 
 
             LinkPrefab = appAssets.LoadAsset<GameObject>("LinkStatue");
-            LinkPrefab.AddComponent<FallingObject>();
             LinkPrefab.AddComponent<LinkStatueAI>();
+            LinkPrefab.AddComponent<FallingObject>();
             LinkPrefab.AddComponent<AudioSource>();
             LinkPrefab.name = "LINK_THE_HERO";
             LinkPrefab.transform.localScale = new Vector3(2.0f, 2.0f, 2.0f);
