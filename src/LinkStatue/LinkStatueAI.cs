@@ -125,8 +125,8 @@ namespace LinkStatue
                 {
                     _tooLonelyTime = Time.time + tooLonelyTimeDelay;
                     _hasBeenSeen = false;
-                    MoveStatueSpot();
                     _lastPersonSeen = null;
+                    MoveStatueSpot();
                 }
             }
         }
