@@ -76,6 +76,7 @@ public class Object
         return (T)(Object)copy;
     }
 
+    // Components are copied with their field values; Awake ran on the originals and is not sent again.
     static GameObject Copy(GameObject original, Transform parent)
     {
         var copy = new GameObject(original.name) { layer = original.layer };
