@@ -20,8 +20,8 @@ public class StartOfRound : NetworkBehaviour
     public static StartOfRound Instance;
     public PlayerControllerB[] allPlayerScripts;
     public PlayerControllerB localPlayerController;
-    public AnimationCurve objectFallToGroundCurve = AnimationCurve.Linear(0, 0, 1, 1);
-    public AnimationCurve objectFallToGroundCurveNoBounce = AnimationCurve.Linear(0, 0, 1, 1);
+    public AnimationCurve objectFallToGroundCurve = new AnimationCurve();
+    public AnimationCurve objectFallToGroundCurveNoBounce = new AnimationCurve();
     public int collidersAndRoomMaskAndDefault;  // the stand-in's floor stops every ray, whatever the mask
 
     void Awake() => Instance = this;

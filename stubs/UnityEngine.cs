@@ -266,11 +266,10 @@ public class AudioSource : Component
     }
 }
 
-public record AnimationCurve(float timeStart, float valueStart, float timeEnd, float valueEnd)
+// A straight line from 0 to 1, as time goes from 0 to 1.
+public class AnimationCurve
 {
-    public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
-        new AnimationCurve(timeStart, valueStart, timeEnd, valueEnd);
-    public float Evaluate(float time) => valueStart + (valueEnd - valueStart) * Math.Clamp((time - timeStart) / (timeEnd - timeStart), 0f, 1f);
+    public float Evaluate(float time) => Math.Clamp(time, 0f, 1f);
 }
 
 public enum QueryTriggerInteraction { Ignore }
