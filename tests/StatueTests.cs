@@ -127,6 +127,12 @@ public class StatueTests
 
         Assert.Null(NewRound(chance: 0));
         Assert.Empty(Object.FindObjectsOfType<LinkStatueAI>());
+
+        Transform shelf = new GameObject("Shelf").transform, box = new GameObject("Box").transform;
+        (shelf.position, box.parent, box.position) = (new Vector3(0, 10, 0), shelf, new Vector3(0, 20, 0));
+        box.gameObject.AddComponent<FallingStaticObject.FallingObject>();
+        Host.Wait(0.1f);
+        Assert.Equal(20f, box.position.y);
     }
 
     [Fact]

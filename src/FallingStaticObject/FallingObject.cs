@@ -12,7 +12,7 @@ namespace FallingStaticObject
 
         public void Start()
         {
-            startFallingPosition = transform.position;
+            startFallingPosition = transform.localPosition;
             FallToGround(false);
         }
 

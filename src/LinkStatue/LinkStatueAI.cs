@@ -53,7 +53,11 @@ namespace LinkStatue
                 _defaultSpawnDistance = 10;
                 spawnPos = GameObject.Find("StartRoom(Clone)").transform.position;
             }
-            transform.position = RoundManager.Instance.GetRandomNavMeshPositionInRadiusSpherical(spawnPos, _defaultSpawnDistance);
+            if (IsServer)
+            {
+                transform.position = RoundManager.Instance.GetRandomNavMeshPositionInRadiusSpherical(spawnPos, _defaultSpawnDistance);
+                SetSpawnSpotClientRpc(transform.position);
+            }
 
             LinkVoice.minDistance = 10.0f;
             LinkVoice.maxDistance = 30.0f;
@@ -173,6 +177,13 @@ namespace LinkStatue
             LethalCompanyTemplate.Plugin.Dbg("MoveStatueSpotClientRpc received, starting teleport");
             StartCoroutine(MoveStatueSpotCoroutine(newSpot));
             
+        }
+
+        [ClientRpc]
+        public void SetSpawnSpotClientRpc(Vector3 spot)
+        {
+            transform.position = spot;
+            GetComponent<FallingStaticObject.FallingObject>().Start();
         }
 
         [ServerRpc(RequireOwnership = false)]
