@@ -212,13 +212,13 @@ namespace LinkStatue
                 LethalCompanyTemplate.Plugin.TTLogger.LogError("StartKillingPlayerClientRpc got invalid player index " + thePlayer);
                 return;
             }
-            transform.localScale = new Vector3(0.0f, 0.0f, 0.0f);
+            transform.localScale = Vector3.zero;
             StartCoroutine(StartKillingPlayerCoroutine(thePlayer));
         }
 
         public IEnumerator MoveStatueSpotCoroutine(Vector3 newSpot)
         {
-            transform.localScale = new Vector3(0.0f, 0.0f, 0.0f);
+            transform.localScale = Vector3.zero;
             float distToPlayer = Vector3.Distance(transform.position, StartOfRound.Instance.localPlayerController.transform.position);
             LethalCompanyTemplate.Plugin.Dbg($"Teleport laugh at {transform.position}, player distance {distToPlayer}");
 
@@ -237,7 +237,7 @@ namespace LinkStatue
 
         public void InstantMoveStatue(Vector3 newPos)
         {
-            transform.localScale = new Vector3(0.0f, 0.0f, 0.0f);
+            transform.localScale = Vector3.zero;
             transform.position = RoundManager.Instance.GetRandomNavMeshPositionInRadiusSpherical(newPos, 3);
             transform.localScale = new Vector3(2.0f, 2.0f, 2.0f);
         }
