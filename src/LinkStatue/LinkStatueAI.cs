@@ -222,8 +222,7 @@ namespace LinkStatue
             float distToPlayer = Vector3.Distance(transform.position, StartOfRound.Instance.localPlayerController.transform.position);
             LethalCompanyTemplate.Plugin.Dbg($"Teleport laugh at {transform.position}, player distance {distToPlayer}");
 
-            int id = Random.Range(0, 2);
-            PlaySound(id);
+            PlaySound(Random.Range(0, 2));
 
             yield return new WaitUntil(() => LinkVoice.isPlaying == false);
             
@@ -261,8 +260,7 @@ namespace LinkStatue
 
             haunting = true;
             LethalCompanyTemplate.Plugin.Dbg("Haunt started on " + thePlayer.playerUsername + ", killing in about 55s");
-            int id = Random.Range(0, 2);
-            PlaySound(id);
+            PlaySound(Random.Range(0, 2));
 
             yield return new WaitForSeconds(20);
             float t = 6f;
